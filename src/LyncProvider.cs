@@ -98,7 +98,7 @@ namespace LyncProvider
 
                 //change the call state. Because Lync has different states then PowerPhone we need to
                 //figure out the gross version
-                PhoneCallState callState = (e.NewState == ModalityState.Connected) ? PhoneCallState.Idle : PhoneCallState.Connected;
+                PhoneCallState callState = (e.NewState == ModalityState.Connected) ? PhoneCallState.Connected : PhoneCallState.Idle;
 
                 // Invoke to the PowerPhone Event if we get valid information
                 if (IsValidCall(incomingPhoneNumber))
