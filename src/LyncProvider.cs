@@ -201,8 +201,8 @@ namespace LyncProvider
         }
 
         /// <summary>
-        /// Runs on the SDK callback thread; an exception thrown here does not reach the caller of
-        /// MakeCall.
+        /// Runs on the SDK callback thread, where nothing would catch an exception, so a failed start
+        /// is sent to the trace instead.
         /// </summary>
         private void StartConversationCallback(IAsyncResult result)
         {
@@ -215,13 +215,15 @@ namespace LyncProvider
             }
             catch (LyncClientException ex)
             {
-                throw new Exception("Error: " + ex);
+                OnNewCallTrace("Error: " + ex);
             }
         }
 
         //Remove the line object
         public void ShutDown()
         {
+            if (_activeLyncClient != null)
+                _activeLyncClient.ConversationManager.ConversationAdded -= ConversationManager_ConversationAdded;
             _activeLyncClient = null;
             _activeLine = null;
             _availableLines = null;

@@ -329,12 +329,24 @@ namespace Microsoft.Lync.Model.Extensibility
 
         /// <summary>
         /// Places an audio call to each participant (a number without a scheme is taken as tel:);
-        /// the far end answers at once. The callback runs with the completed result before this
-        /// returns.
+        /// the far end answers at once. A blank participant can't be called: the start then fails,
+        /// and EndStartConversation throws LyncClientException. The callback runs with the completed
+        /// result before this returns.
         /// </summary>
         public IAsyncResult BeginStartConversation(AutomationModalities modalities, IEnumerable<string> participantUris,
             IDictionary<AutomationModalitySettings, object> modalitySettings, AsyncCallback userCallback, object state)
         {
+            TaskCompletionSource<Conversation.Conversation> completion = new TaskCompletionSource<Conversation.Conversation>(state);
+            foreach (string uri in participantUris)
+            {
+                if (string.IsNullOrWhiteSpace(uri))
+                {
+                    completion.SetException(new LyncClientException("The conversation could not be started: a participant is blank."));
+                    userCallback?.Invoke(completion.Task);
+                    return completion.Task;
+                }
+            }
+
             Conversation.Conversation conversation = _client.ConversationManager.StartConversation();
             foreach (string uri in participantUris)
                 conversation.AddParticipant(new Participant(new Contact(uri.Contains(':') ? uri : "tel:" + uri, null), false));
@@ -343,7 +355,6 @@ namespace Microsoft.Lync.Model.Extensibility
             audio.ChangeState(ModalityState.Connecting);
             audio.ChangeState(ModalityState.Connected);
 
-            TaskCompletionSource<Conversation.Conversation> completion = new TaskCompletionSource<Conversation.Conversation>(state);
             completion.SetResult(conversation);
             userCallback?.Invoke(completion.Task);
             return completion.Task;
@@ -351,7 +362,7 @@ namespace Microsoft.Lync.Model.Extensibility
 
         public Conversation.Conversation EndStartConversation(IAsyncResult result)
         {
-            return ((Task<Conversation.Conversation>)result).Result;
+            return ((Task<Conversation.Conversation>)result).GetAwaiter().GetResult();
         }
     }
 }

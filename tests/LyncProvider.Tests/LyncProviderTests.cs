@@ -93,6 +93,11 @@ namespace LyncProviderTests
             Assert.Equal(PhoneCallState.Connected, state.CallState);
             Assert.False(state.IsIncoming);
             Assert.Empty(_callLogs);
+
+            // A start that fails is reported as trace text, not thrown on the callback thread.
+            _traces.Clear();
+            provider.MakeCall(" ");
+            Assert.StartsWith("Error: Microsoft.Lync.Model.LyncClientException", Assert.Single(_traces));
         }
 
         [Fact]
