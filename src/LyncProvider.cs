@@ -222,10 +222,8 @@ namespace LyncProvider
         //Remove the line object
         public void ShutDown()
         {
-            if (_activeLyncClient != null)
-                _activeLyncClient.ConversationManager.ConversationAdded -= ConversationManager_ConversationAdded;
-            _activeLyncClient = null;
-            _activeLine = null;
+            // Unsubscribes from the client and clears both the client and the active line.
+            SetActiveLine(null);
             _availableLines = null;
         }
 
