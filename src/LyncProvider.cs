@@ -174,15 +174,15 @@ namespace LyncProvider
                 automation = LyncClient.GetAutomation();
                 if (automation != null)
                 {
-                    List<string> p = new List<string>(1);
-                    p.Add(number);
+                    List<string> participants = new List<string>(1);
+                    participants.Add(number);
 
                     try
                     {
                         // Asynchronous: the call is handed to the client UI and finished in
                         // StartConversationCallback, so this method returns before the call
                         // exists.
-                        automation.BeginStartConversation(modalities, p, modalitySettings, StartConversationCallback, null);
+                        automation.BeginStartConversation(modalities, participants, modalitySettings, StartConversationCallback, null);
                     }
                     catch (LyncClientException ex)
                     {
@@ -394,13 +394,12 @@ namespace LyncProvider
             StringBuilder str = new StringBuilder();
             Participant caller = null;
             Participant called = null;
-            IList<Participant> paricipants;
-            paricipants = conversation.Participants;
+            IList<Participant> participants = conversation.Participants;
             // For an incoming call the remote side is the caller. Otherwise the local user is.
             // With no remote participant the appended lines below dereference null.
             if (state == ModalityState.Notified)
             {
-                foreach (Participant participant in paricipants)
+                foreach (Participant participant in participants)
                 {
                     if (participant.IsSelf)
                     {
@@ -414,7 +413,7 @@ namespace LyncProvider
             }
             else
             {
-                foreach (Participant participant in paricipants)
+                foreach (Participant participant in participants)
                 {
                     if (participant.IsSelf)
                     {
@@ -680,7 +679,7 @@ namespace LyncProvider
             // value clears all prefixes.
             set
             {
-                _ignoreCallCallIdStartsWith = value; ;
+                _ignoreCallCallIdStartsWith = value;
                 _ignoreCallCallIdStartsWithList.Clear(); //Remove any currently set values
 
                 if (!string.IsNullOrWhiteSpace(_ignoreCallCallIdStartsWith))
