@@ -45,7 +45,7 @@ namespace LyncProvider
         protected void OnNewCallLog(CallLog callLog)
         {
             //Check to see if the event has been implemented and then create a new instance of 
-            //NewCallOgEventArgs as well as invoke it
+            //NewCallLogEventArgs as well as invoke it
             if (NewCallLog != null)
                 NewCallLog(this, new NewCallLogEventArgs(callLog));
         }
@@ -56,7 +56,7 @@ namespace LyncProvider
         protected void OnNewCallTrace(string text)
         {
             //Check to see if the event has been implemented and then create a new instance of 
-            //NewCallOgEventArgs as well as invoke it
+            //NewCallTraceEventArgs as well as invoke it
             if (NewCallTrace != null)
                 NewCallTrace(this, new NewCallTraceEventArgs(text));
         }
@@ -458,9 +458,7 @@ namespace LyncProvider
         private void CallTraceCallParticipantChanged(object sender, ParticipantCollectionChangedEventArgs e, DateTime timeStamp)
         {
             Conversation conversation = (Conversation)sender;
-            // Cast to object first so ToString works whatever type the SDK returns for display
-            // name.
-            string displayName = ((object)e.Participant.Contact.GetContactInformation(Microsoft.Lync.Model.ContactInformationType.DisplayName)).ToString();
+            string displayName = e.Participant.Contact.GetContactInformation(Microsoft.Lync.Model.ContactInformationType.DisplayName).ToString();
             StringBuilder str = new StringBuilder();
 
             str.AppendLine();
