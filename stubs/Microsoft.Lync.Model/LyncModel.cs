@@ -4,6 +4,7 @@
 // Lync user. Events are raised at once, on the calling thread, with their owner as sender.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Lync.Model.Conversation;
 using Microsoft.Lync.Model.Extensibility;
@@ -337,25 +338,22 @@ namespace Microsoft.Lync.Model.Extensibility
             IDictionary<AutomationModalitySettings, object> modalitySettings, AsyncCallback userCallback, object state)
         {
             TaskCompletionSource<Conversation.Conversation> completion = new TaskCompletionSource<Conversation.Conversation>(state);
-            foreach (string uri in participantUris)
+            if (participantUris.Any(string.IsNullOrWhiteSpace))
             {
-                if (string.IsNullOrWhiteSpace(uri))
-                {
-                    completion.SetException(new LyncClientException("The conversation could not be started: a participant is blank."));
-                    userCallback?.Invoke(completion.Task);
-                    return completion.Task;
-                }
+                completion.SetException(new LyncClientException("The conversation could not be started: a participant is blank."));
             }
+            else
+            {
+                Conversation.Conversation conversation = _client.ConversationManager.StartConversation();
+                foreach (string uri in participantUris)
+                    conversation.AddParticipant(new Participant(new Contact(uri.Contains(':') ? uri : "tel:" + uri, null), false));
 
-            Conversation.Conversation conversation = _client.ConversationManager.StartConversation();
-            foreach (string uri in participantUris)
-                conversation.AddParticipant(new Participant(new Contact(uri.Contains(':') ? uri : "tel:" + uri, null), false));
+                Modality audio = conversation.Modalities[ModalityTypes.AudioVideo];
+                audio.ChangeState(ModalityState.Connecting);
+                audio.ChangeState(ModalityState.Connected);
 
-            Modality audio = conversation.Modalities[ModalityTypes.AudioVideo];
-            audio.ChangeState(ModalityState.Connecting);
-            audio.ChangeState(ModalityState.Connected);
-
-            completion.SetResult(conversation);
+                completion.SetResult(conversation);
+            }
             userCallback?.Invoke(completion.Task);
             return completion.Task;
         }
